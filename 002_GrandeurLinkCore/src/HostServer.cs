@@ -78,9 +78,9 @@ public sealed class HostServer : IAsyncDisposable
                 // next line still returns when sharing never started.
                 source = _hosting!;
                 if (source is null) return;
+                _current?.Cancel("Sharing stopped.", intentional: true);
                 source.Cancel();
                 _listener?.Stop();
-                _current?.Cancel("Sharing stopped.", intentional: true);
                 acceptTask = _acceptTask;
                 sessionTask = _sessionTask;
             }
