@@ -10,6 +10,12 @@ internal static class Program
         // The "Local\" prefix scopes the mutex to this user session, so other sessions can run
         // their own copy; disposal at exit releases ownership.
         using var mutex = new Mutex(true, @"Local\GrandeurLink.Windows.Host", out var createdNew);
+        // Mono's named mutexes are seen by their own process alone; there, a lock on a per-user file
+        // tells of a copy already running.
+        using var monoLock = Type.GetType("Mono.Runtime") is null ? null
+            : new FileStream(Path.Combine(Path.GetTempPath(), $"GrandeurLink.{Environment.UserName}.lock"), FileMode.OpenOrCreate);
+        try { monoLock?.Lock(0, 1); }
+        catch (IOException) { createdNew = false; }
         if (!createdNew)
         {
             MessageBox.Show(
