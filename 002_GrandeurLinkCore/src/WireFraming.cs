@@ -2,7 +2,10 @@ using System.Buffers.Binary;
 
 namespace GrandeurLink.Core;
 
-/// <summary>Each message is a 4-byte big-endian length followed by that many bytes.</summary>
+/// <summary>
+/// Each message is a 4-byte big-endian length followed by that many bytes. Cancelling a read or a
+/// write closes the stream, since .NET Framework's socket streams ignore the token once it is pending.
+/// </summary>
 public static class WireFraming
 {
     public static async Task<byte[]> ReadAsync(Stream stream, int maxLength, CancellationToken cancellationToken)
@@ -24,8 +27,6 @@ public static class WireFraming
     private static async Task<byte[]> ReadExactlyAsync(Stream stream, int count, CancellationToken cancellationToken)
     {
         var buffer = new byte[count];
-        // .NET Framework's socket streams ignore the token once a read is pending; closing the
-        // stream ends it.
         using var cancellation = cancellationToken.Register(stream.Dispose);
         for (var read = 0; read < count;)
         {
