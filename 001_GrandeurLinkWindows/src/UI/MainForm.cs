@@ -14,7 +14,7 @@ public sealed class MainForm : Form, IHostCallbacks
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GrandeurLink", "trusted-devices.json"));
     private readonly HostServer _host;
     private readonly NotifyIcon _tray = new() { Icon = SystemIcons.Application, Text = "Grandeur Link", ContextMenuStrip = new ContextMenuStrip() };
-    private readonly Label _status = new() { AutoSize = true }, _address = new() { AutoSize = true };
+    private readonly Label _status = new() { AutoSize = true }, _address = new() { AutoSize = true, Text = Environment.MachineName };
     private readonly Label _pairing = new() { AutoSize = true }, _phone = new() { AutoSize = true, Text = "No phone connected." };
     private readonly Button _sharing = new() { AutoSize = true, Text = "Start sharing" };
     private readonly Button _disconnect = new() { AutoSize = true, Text = "Disconnect", Enabled = false };
