@@ -71,12 +71,10 @@ public sealed class HostServer : IAsyncDisposable
         {
             Task? acceptTask;
             Task? sessionTask;
-            CancellationTokenSource source;
+            CancellationTokenSource? source;
             lock (_sync)
             {
-                // The null-forgiving operator only silences the compiler. The null check on the
-                // next line still returns when sharing never started.
-                source = _hosting!;
+                source = _hosting;
                 if (source is null) return;
                 _current?.Cancel("Sharing stopped.", intentional: true);
                 source.Cancel();
@@ -377,7 +375,7 @@ public sealed class HostServer : IAsyncDisposable
             if (isResume)
             {
                 _deviceName = trusted!.Name;
-                var proof = _crypto!.TrustProof(trusted!.Secret, "host");
+                var proof = _crypto!.TrustProof(trusted.Secret, "host");
                 try { await SendJsonAsync(new { type = "trustChallenge", trustedId = RequestedTrustId, proof = Convert.ToBase64String(proof) }).ConfigureAwait(false); }
                 finally { CryptographicOperations.ZeroMemory(proof); }
             }
@@ -436,8 +434,7 @@ public sealed class HostServer : IAsyncDisposable
 
         private async Task ApproveAsync(TrustedDevice device, bool saveNewTrust)
         {
-            var cancellation = Token;
-            cancellation.ThrowIfCancellationRequested();
+            Token.ThrowIfCancellationRequested();
             // This is set before "approved" is written, so a message the phone sends right after
             // approval is accepted by the prefetch read rather than treated as unexpected.
             lock (_state) _approvalSent = true;
@@ -445,14 +442,12 @@ public sealed class HostServer : IAsyncDisposable
             // after "approved".
             await SendJsonAsync(new { type = "approved", hostName = _host._options.HostName, platform = "windows", screenCapture = true, video = "jpeg-ack-v1" }).ConfigureAwait(false);
             if (saveNewTrust) await SendJsonAsync(new { type = "trusted", trustedId = device.Id, trustSecret = Convert.ToBase64String(device.Secret) }).ConfigureAwait(false);
-            // The token is re-read and checked outside the lock and again inside it. A cancel
+            // The token is checked outside the lock and again inside it. A cancel
             // during the sends therefore never leaves _approved set on a stopped session.
-            cancellation = Token;
-            cancellation.ThrowIfCancellationRequested();
+            Token.ThrowIfCancellationRequested();
             lock (_state)
             {
-                cancellation = Token;
-                cancellation.ThrowIfCancellationRequested();
+                Token.ThrowIfCancellationRequested();
                 _approved = true; WasApproved = true; _info = new HostSessionInfo(_id, _deviceName, device.Id);
             }
         }
